@@ -160,15 +160,11 @@ namespace LineCut.GifEncoder
 
         /// <summary>
         /// Writes one frame as a graphic control extension, an image descriptor, a 256-entry local
-        /// colour table and LZW data. Index 0 and frames without pixels write nothing.
+        /// colour table and LZW data. Frames without pixels write nothing.
         /// </summary>
         private void EncodeImageData(int frameIndex)
         {
             // Skip empty frames
-            if (frameIndex == 0)
-            {
-                return;
-            }
             if (frameIndex > renderedFrames.Length)
             {
                 return;
