@@ -82,9 +82,10 @@ namespace LineCut.GifEncoder
             screenShot.ReadPixels(new Rect(0, 0, recordWidth, recordHeight), 0, 0);
             screenShot.Apply();
             RenderTexture.active = null;
-
-
-            return screenShot.GetPixels32();
+            Pixels = screenShot.GetPixels32();
+            // The texture is only needed for the read, and Unity frees it only on Destroy.
+            Destroy(screenShot);
+            return Pixels;
         }
 
         /// <summary>
@@ -359,6 +360,7 @@ namespace LineCut.GifEncoder
 
             Debug.Log("Saving to: " + filename);
             System.IO.File.WriteAllBytes(filename, screenShot.EncodeToPNG());    
+            Destroy(screenShot);
                 // Points the camera back at cameraRenderTexture after the snapshot.
                 mainCamera.targetTexture = cameraRenderTexture;
             // Opens the saved PNG with the platform's default handler.
@@ -379,6 +381,7 @@ namespace LineCut.GifEncoder
 
             Debug.Log("Saving to: " + filename);
             System.IO.File.WriteAllBytes(filename, screenShot.EncodeToPNG());
+            Destroy(screenShot);
             mainCamera.targetTexture = cameraRenderTexture;
 
             Application.OpenURL(filename);
@@ -431,12 +434,13 @@ namespace LineCut.GifEncoder
             }
 
             // Escape cancels either recording or encoding by clearing both flags and stopping the
-            // encoding coroutine.
+            // encoding coroutine, which is null until a first recording ends. A GIF cut short is
+            // closed and deleted.
             if (isRecording && Input.GetKeyDown(KeyCode.Escape))
             {
                 isRecording = false;
                 isEncoding = false;
-                StopCoroutine(coroutine);
+                if (coroutine != null) StopCoroutine(coroutine);
             }
 
             if (isEncoding && Input.GetKeyDown(KeyCode.Escape))
@@ -444,6 +448,8 @@ namespace LineCut.GifEncoder
                 isRecording = false;
                 isEncoding = false;
                 StopCoroutine(coroutine);
+                fileStream.Close();
+                File.Delete(gifFilePath);
             }
         }
     }

@@ -74,9 +74,11 @@ public class RecorderTests
     public void RecordingOneFrameWritesALoopingUprightGif()
     {
         string path = Path.Combine(folder, "one.gif");
+        int live = UnityEngine.Object.Live;
         recorder.StartRecording(path, 1, 1, 6, 4, 10);
         RunUntilDone();
 
+        Assert.Equal(live, UnityEngine.Object.Live);
         Assert.Equal(100f, recorder.encodingProgressPercent);
         using var image = Image.Load<Rgba32>(path);
         Assert.Equal(1, image.Frames.Count);
@@ -111,7 +113,8 @@ public class RecorderTests
         Assert.False(File.Exists(recording));
 
         Input.SetKeysDown();
-        recorder.StartRecording(Path.Combine(folder, "encoding.gif"), 1, 2, 6, 4, 10);
+        string encoding = Path.Combine(folder, "encoding.gif");
+        recorder.StartRecording(encoding, 1, 2, 6, 4, 10);
         var clock = Stopwatch.StartNew();
         while (!recorder.isEncoding && clock.Elapsed.TotalSeconds < 5) Frame();
         Assert.True(recorder.isEncoding);
@@ -122,6 +125,7 @@ public class RecorderTests
         Frame();
         Assert.False(recorder.isEncoding);
         Assert.Equal(progress, recorder.encodingProgressPercent);
+        Assert.False(File.Exists(encoding));
     }
 
     [Theory]
@@ -134,8 +138,10 @@ public class RecorderTests
         camera.targetTexture = texture;
         if (tshirt) recorder.SaveGifScreenshot1(path);
         else recorder.SaveGifScreenshot(path);
+        int live = UnityEngine.Object.Live;
         Frame();
 
+        Assert.Equal(live, UnityEngine.Object.Live);
         using var image = Image.Load<Rgba32>(path);
         Assert.Equal((texture.width, texture.height), (image.Width, image.Height));
         AssertUpright(image.Frames.RootFrame, 0);

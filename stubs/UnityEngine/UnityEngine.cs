@@ -10,7 +10,21 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace UnityEngine
 {
-    public class MonoBehaviour
+    public class Object
+    {
+        /// <summary>Objects made and not yet destroyed: what the engine keeps in memory until Destroy.</summary>
+        public static int Live { get; private set; }
+        bool destroyed;
+
+        public Object() { Live++; }
+
+        public static void Destroy(Object obj)
+        {
+            if (obj != null && !obj.destroyed) { obj.destroyed = true; Live--; }
+        }
+    }
+
+    public class MonoBehaviour : Object
     {
         readonly List<IEnumerator> routines = new List<IEnumerator>();
 
@@ -58,7 +72,7 @@ namespace UnityEngine
         }
     }
 
-    public class Texture2D
+    public class Texture2D : Object
     {
         readonly int width;
         readonly int height;
