@@ -134,9 +134,9 @@ namespace LineCut.GifEncoder
             // Packed flags of 0 mean there is no global colour table, so every frame carries its
             // own local table. These three bytes are the flags, the background index and the
             // aspect ratio.
-            fileStream.WriteByte((byte)0);
-            fileStream.WriteByte((byte)0);
-            fileStream.WriteByte((byte)0);
+            fileStream.WriteByte(0);
+            fileStream.WriteByte(0);
+            fileStream.WriteByte(0);
 
             // Application extension block, an 11-byte identifier followed by a 3-byte sub-block.
             // Sub-block id 1 with a loop count of 0 makes viewers repeat the animation endlessly.
@@ -146,7 +146,7 @@ namespace LineCut.GifEncoder
             WriteString("NETSCAPE2.0");
             fileStream.WriteByte(3);
             fileStream.WriteByte(1);
-            EncodeShort((int)0);
+            EncodeShort(0);
             fileStream.WriteByte(0);
         }
 
@@ -184,25 +184,25 @@ namespace LineCut.GifEncoder
 			// Graphic control block of 4 bytes: flags, a 2-byte delay, then the transparent index,
 			// which is unused because the flags are 0.
 			fileStream.WriteByte(4);
-			fileStream.WriteByte(System.Convert.ToByte(0));
+			fileStream.WriteByte(0);
             
 			// The delay is in hundredths of a second and uses integer division. At 12 fps it is
 			// 100 / 12 = 8, so playback runs slightly faster than the capture rate.
-			EncodeShort((int)(100 / framesPerSecond));
+			EncodeShort(100 / framesPerSecond);
 			fileStream.WriteByte(0);
             fileStream.WriteByte(0);
 
             fileStream.WriteByte(0x2c);
 
-            EncodeShort((int)0);
-            EncodeShort((int)0);
+            EncodeShort(0);
+            EncodeShort(0);
             EncodeShort(recordWidth);
             EncodeShort(recordHeight);
 
 
             // 0x87 sets the local colour table flag with size field 7, which gives 2^(7+1) = 256
             // entries, or 768 bytes.
-            fileStream.WriteByte(System.Convert.ToByte(0x87));
+            fileStream.WriteByte(0x87);
 
             byte[] inputPixels = new byte[3 * recordWidth * recordHeight];
             Color32[] pixelData = renderedFrames[frameIndex].frameBuffer;
@@ -238,7 +238,7 @@ namespace LineCut.GifEncoder
             {
                 // C# evaluates arguments left to right, so the three k++ reads take r, g and b in
                 // order.
-                int b = nq.Map(inputPixels[k++] & 0xff, inputPixels[k++] & 0xff, inputPixels[k++] & 0xff);
+                int b = nq.Map(inputPixels[k++], inputPixels[k++], inputPixels[k++]);
                 indexedPixels[j] = (byte)b;
             }
 
