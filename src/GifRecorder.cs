@@ -71,8 +71,6 @@ namespace LineCut.GifEncoder
         /// </summary>
         Color32[] GetFrame()
         {
-            Color32[] Pixels = new Color32[recordWidth * recordHeight];
-
             RenderTexture.active = cameraRenderTexture;
 
             Texture2D screenShot = new Texture2D(recordWidth, recordHeight, TextureFormat.RGBA32, false);
@@ -82,10 +80,10 @@ namespace LineCut.GifEncoder
             screenShot.ReadPixels(new Rect(0, 0, recordWidth, recordHeight), 0, 0);
             screenShot.Apply();
             RenderTexture.active = null;
-            Pixels = screenShot.GetPixels32();
+            Color32[] pixels = screenShot.GetPixels32();
             // The texture is only needed for the read, and Unity frees it only on Destroy.
             Destroy(screenShot);
-            return Pixels;
+            return pixels;
         }
 
         /// <summary>
@@ -238,8 +236,7 @@ namespace LineCut.GifEncoder
             {
                 // C# evaluates arguments left to right, so the three k++ reads take r, g and b in
                 // order.
-                int b = nq.Map(inputPixels[k++], inputPixels[k++], inputPixels[k++]);
-                indexedPixels[j] = (byte)b;
+                indexedPixels[j] = (byte)nq.Map(inputPixels[k++], inputPixels[k++], inputPixels[k++]);
             }
 
             // A colour depth of 8 matches the 256-entry table.
@@ -281,7 +278,6 @@ namespace LineCut.GifEncoder
             }
             FinishEncoding();         
             isEncoding = false;      
-            yield break;
         }
 
         void FinalizeRecording()
@@ -347,8 +343,6 @@ namespace LineCut.GifEncoder
 
         void GetGifScreenshot(string filename)
         {
-            Color32[] Pixels = new Color32[mainCamera.pixelWidth * mainCamera.pixelHeight];
-
             RenderTexture.active = ScreenshotcameraRenderTexture ;
 
             Texture2D screenShot = new Texture2D(mainCamera.pixelWidth, mainCamera.pixelHeight, TextureFormat.RGBA32, false);
@@ -356,7 +350,6 @@ namespace LineCut.GifEncoder
             screenShot.ReadPixels(new Rect(0, 0, mainCamera.pixelWidth, mainCamera.pixelHeight), 0, 0);
             screenShot.Apply();
             RenderTexture.active = null;
-            Pixels= screenShot.GetPixels32();
 
             Debug.Log("Saving to: " + filename);
             System.IO.File.WriteAllBytes(filename, screenShot.EncodeToPNG());    
@@ -368,8 +361,6 @@ namespace LineCut.GifEncoder
         }
         void GetGifScreenshot1(string filename)
         {
-            Color32[] Pixels = new Color32[mainCamera.pixelWidth * mainCamera.pixelHeight];
-            
             RenderTexture.active = TshirtScreenShotTexture;
 
             Texture2D screenShot = new Texture2D(mainCamera.pixelWidth, mainCamera.pixelHeight, TextureFormat.RGBA32, false);
@@ -377,7 +368,6 @@ namespace LineCut.GifEncoder
             screenShot.ReadPixels(new Rect(0, 0, mainCamera.pixelWidth, mainCamera.pixelHeight), 0, 0);
             screenShot.Apply();
             RenderTexture.active = null;
-            Pixels = screenShot.GetPixels32();
 
             Debug.Log("Saving to: " + filename);
             System.IO.File.WriteAllBytes(filename, screenShot.EncodeToPNG());
