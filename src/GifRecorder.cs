@@ -16,8 +16,8 @@ namespace LineCut.GifEncoder
 
 
 
-        [HeaderAttribute("References")]
-        [TooltipAttribute("Main camera to record from.")]
+        [Header("References")]
+        [Tooltip("Main camera to record from.")]
         public Camera mainCamera;
 
         [HideInInspector]
