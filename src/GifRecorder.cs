@@ -263,15 +263,15 @@ namespace LineCut.GifEncoder
         IEnumerator SaveToGif(string filePath)
         {
             isEncoding = true;
-            int frameBeginProcessed = 0;
+            int frameBeingProcessed = 0;
             BeginGifEncoding(filePath);
             encodingProgressPercent = 0.0f;
 
-            while (frameBeginProcessed < numberOfFrames)
+            while (frameBeingProcessed < numberOfFrames)
             {
-                encodingProgressPercent = ((frameBeginProcessed + 1) / (float)numberOfFrames) * 100f;
-                EncodeImageData(frameBeginProcessed);
-                frameBeginProcessed++;
+                encodingProgressPercent = ((frameBeingProcessed + 1) / (float)numberOfFrames) * 100f;
+                EncodeImageData(frameBeingProcessed);
+                frameBeingProcessed++;
                    
                 yield return null;
                    
