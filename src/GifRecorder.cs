@@ -60,7 +60,7 @@ namespace LineCut.GifEncoder
 
         string screenshotPath;
         bool getScreenshot;
-        bool getScreenshot1;
+        bool getTshirtScreenshot;
 
 
 
@@ -336,7 +336,7 @@ namespace LineCut.GifEncoder
 
         public void SaveGifScreenshot1(string filename)
         {
-            getScreenshot1 = true;
+            getTshirtScreenshot = true;
             screenshotPath = filename;
             Debug.Log("SaveGifScreenshot");
         }
@@ -359,7 +359,7 @@ namespace LineCut.GifEncoder
             // Opens the saved PNG with the platform's default handler.
             Application.OpenURL(filename);
         }
-        void GetGifScreenshot1(string filename)
+        void GetTshirtScreenshot(string filename)
         {
             RenderTexture.active = TshirtScreenShotTexture;
 
@@ -396,10 +396,10 @@ namespace LineCut.GifEncoder
                 GetGifScreenshot(screenshotPath);
                 getScreenshot = false;
             }
-            if (getScreenshot1)
+            if (getTshirtScreenshot)
             {
-                GetGifScreenshot1(screenshotPath);
-                getScreenshot1 = false;
+                GetTshirtScreenshot(screenshotPath);
+                getTshirtScreenshot = false;
             }
 
 
